@@ -94,7 +94,7 @@ namespace Meltalor
             });
             panel.Children.Add(progress);
             panel.Children.Add(status);
-            Loaded += (sender, e) => { Run(Start); Run(ReadGameOptions); };
+            Loaded += (sender, e) => { Run(Start); Run(Done(ReadGameOptions)); };
         }
 
         private async Task Start()
@@ -179,14 +179,14 @@ namespace Meltalor
             return row;
         }
 
-        private void Run(Action job)
+        private static Func<Task> Done(Action job)
         {
-            Run(() => { job(); return Task.FromResult(0); });
+            return () => { job(); return Task.FromResult(0); };
         }
 
         private Button Add(Panel row, string text, Action action)
         {
-            return Add(row, text, () => { action(); return Task.FromResult(0); });
+            return Add(row, text, Done(action));
         }
 
         private Button Add(Panel row, string text, Func<Task> action)
