@@ -89,6 +89,36 @@ namespace Meltalor.Tests
         }
 
         [Fact]
+        public async Task RepairHashesAFileThatTheCacheStillTrusts()
+        {
+            Publish(new Dictionary<string, string> { { "game.dat", "data" } });
+            await Core.Update(status, percent, false);
+            // Same length and time: the incremental update trusts its cached hash, Repair does not.
+            var written = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(Client("game.dat"), written);
+            await Core.Update(status, percent, false);
+            File.WriteAllText(Client("game.dat"), "DATA");
+            File.SetLastWriteTimeUtc(Client("game.dat"), written);
+            Assert.Empty((await Core.Update(status, percent, false)).Changed);
+            Assert.Equal(new[] { "game.dat" }, (await Core.Update(status, percent, true)).Changed);
+            Assert.Equal("data", File.ReadAllText(Client("game.dat")));
+        }
+
+        [Fact]
+        public async Task PausedUpdateReplacesNothingUntilResumed()
+        {
+            Publish(new Dictionary<string, string> { { "game.dat", "data" } });
+            Core.Paused = true;
+            var update = Core.Update(status, percent, false);
+            await Task.Delay(1000);
+            Assert.False(update.IsCompleted);
+            Assert.False(File.Exists(Client("game.dat")));
+            Core.Paused = false;
+            await update;
+            Assert.Equal("data", File.ReadAllText(Client("game.dat")));
+        }
+
+        [Fact]
         public async Task CorruptDownloadLeavesTheOldFile()
         {
             Publish(new Dictionary<string, string> { { "game.dat", "data" } });
