@@ -42,7 +42,7 @@ namespace Meltalor
             camera.FieldOfView = 45; camera.NearPlaneDistance = .1; camera.FarPlaneDistance = 80;
             camera.UpDirection = new Vector3D(0, 1, 0);
             Viewport.Camera = camera;
-            double imageAspect = 1278.0 / 580.0;
+            double imageAspect = Width / Height;
             double textureAspect = artwork.PixelWidth / (double)artwork.PixelHeight;
             // Ratio of the artwork's aspect to the surface's; above 1 the artwork is wider, so
             // only a centered horizontal band of it is shown. Example: a 1920x1080 artwork gives
@@ -57,7 +57,7 @@ namespace Meltalor
             for (int row = 0; row <= Rows; row++)
                 for (int column = 0; column <= Columns; column++)
                 {
-                    double u = column / 64.0, v = row / 40.0;
+                    double u = column / (double)Columns, v = row / (double)Rows;
                     // Maps the mesh row onto the artwork's own vertical coordinate, so the masks
                     // below stay pinned to picture features whatever the artwork's shape.
                     double artworkV = (v - .5) * heightRatio + .5;
@@ -69,8 +69,8 @@ namespace Meltalor
                     // regions keep their on-screen outline while only depth changes.
                     double perspective = 1 - towardCamera / CameraDistance;
                     var point = new Point3D((u - .5) * 2 * depth * perspective, (.5 - v) * 2 * width * perspective, towardCamera);
-                    // 65 is Columns + 1, the number of vertices in a row.
-                    int index = row * 65 + column;
+                    // Columns + 1 is the number of vertices in a row.
+                    int index = row * (Columns + 1) + column;
                     baseVertices[index] = point;
                     points.Add(point);
                     uvs.Add(new System.Windows.Point(u, v));
@@ -83,7 +83,7 @@ namespace Meltalor
                 for (int column = 0; column < Columns; column++)
                 {
                     // c is the vertex directly below a, one full row of Columns + 1 later.
-                    int a = row * 65 + column, b = a + 1, c = a + Columns + 1, d = c + 1;
+                    int a = row * (Columns + 1) + column, b = a + 1, c = a + Columns + 1, d = c + 1;
                     indices.Add(a); indices.Add(c); indices.Add(b);
                     indices.Add(b); indices.Add(c); indices.Add(d);
                 }
