@@ -44,14 +44,14 @@ namespace Meltalor
             Viewport.Camera = camera;
             double imageAspect = Width / Height;
             double textureAspect = artwork.PixelWidth / (double)artwork.PixelHeight;
-            // Ratio of the artwork's aspect to the surface's; above 1 the artwork is wider, so
+            // Ratio of the artwork's aspect to the surface's; below 1 the artwork is taller, so
             // only a centered horizontal band of it is shown. Example: a 1920x1080 artwork gives
             // 1.778 / 2.203, about 0.81.
             double heightRatio = textureAspect / imageAspect;
-            // Half the visible height at the camera distance for a 45 degree field of view,
-            // widened by 6 percent; with distance 18 this is about 7.9.
-            double depth = CameraDistance * Math.Tan(22.5 * Math.PI / 180) * 1.06;
-            double width = depth / imageAspect;
+            // Half the visible width at the camera distance for a 45 degree (horizontal) field of
+            // view, widened by 6 percent; with distance 18 this is about 7.9.
+            double halfWidth = CameraDistance * Math.Tan(22.5 * Math.PI / 180) * 1.06;
+            double halfHeight = halfWidth / imageAspect;
             var points = new Point3DCollection(baseVertices.Length);
             var uvs = new PointCollection(baseVertices.Length);
             for (int row = 0; row <= Rows; row++)
@@ -68,7 +68,7 @@ namespace Meltalor
                     // Points pulled toward the camera are shrunk by the same factor, so the raised
                     // regions keep their on-screen outline while only depth changes.
                     double perspective = 1 - towardCamera / CameraDistance;
-                    var point = new Point3D((u - .5) * 2 * depth * perspective, (.5 - v) * 2 * width * perspective, towardCamera);
+                    var point = new Point3D((u - .5) * 2 * halfWidth * perspective, (.5 - v) * 2 * halfHeight * perspective, towardCamera);
                     // Columns + 1 is the number of vertices in a row.
                     int index = row * (Columns + 1) + column;
                     baseVertices[index] = point;
