@@ -241,7 +241,7 @@ namespace Meltalor
             var req = (HttpWebRequest)WebRequest.Create(uri);
             // Redirects are disabled so that the bearer token is never forwarded to another host.
             req.Timeout = 15000; req.ReadWriteTimeout = 15000; req.AllowAutoRedirect = false;
-            req.ServerCertificateValidationCallback = Certificate;
+            req.ServerCertificateValidationCallback = ValidateCertificate;
             req.Accept = "application/json";
             if (Token.Length > 0) req.Headers["Authorization"] = "Bearer " + Token;
             if (data != null)
@@ -299,7 +299,7 @@ namespace Meltalor
         /// fingerprint; the usual policy errors are ignored, so the chain is never consulted.
         /// Colons in the configured value are ignored, and the comparison is case-insensitive.
         /// </summary>
-        bool Certificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
+        bool ValidateCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate,
             System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors errors)
         {
             using (var sha = SHA256.Create())
@@ -570,19 +570,19 @@ namespace Meltalor
             // Line format: "version X", "launcher <sha> <size>", or "<sha> <size> <flag> <path>";
             // the path may contain spaces because the split stops at 4 parts. Malformed lines are
             // skipped silently.
-            foreach (var raw0 in raw.Split('\n'))
+            foreach (var rawLine in raw.Split('\n'))
             {
                 // Trims a byte-order mark so that the first line still parses.
-                var line = raw0.Trim().TrimStart('\uFEFF');
+                var line = rawLine.Trim().TrimStart('\uFEFF');
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("version ")) { manifest.version = line.Substring(8).Trim(); continue; }
                 if (line.StartsWith("launcher "))
                 {
-                    var p0 = line.Split(' ');
+                    var launcherParts = line.Split(' ');
                     long launcherSize;
-                    if (p0.Length == 3 && p0[1].Length == 64 && long.TryParse(p0[2], out launcherSize))
+                    if (launcherParts.Length == 3 && launcherParts[1].Length == 64 && long.TryParse(launcherParts[2], out launcherSize))
                     {
-                        LauncherSha = p0[1];
+                        LauncherSha = launcherParts[1];
                         LauncherSize = launcherSize;
                     }
                     continue;
