@@ -256,7 +256,7 @@ namespace Meltalor
             }
             try
             {
-                using (var resp = (HttpWebResponse)await req.GetResponseAsync())
+                using (var resp = await req.GetResponseAsync())
                 using (var reader = new StreamReader(resp.GetResponseStream()))
                     return Json.Deserialize<System.Collections.Generic.Dictionary<string, object>>(await reader.ReadToEndAsync());
             }
@@ -462,7 +462,7 @@ namespace Meltalor
                 var req = (HttpWebRequest)WebRequest.Create(uri);
                 req.Timeout = 30000; req.ReadWriteTimeout = 60000;
                 req.AllowAutoRedirect = false;
-                using (var resp = (HttpWebResponse)await req.GetResponseAsync())
+                using (var resp = await req.GetResponseAsync())
                 using (var stream = resp.GetResponseStream())
                 using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
@@ -525,14 +525,13 @@ namespace Meltalor
             var req = (HttpWebRequest)WebRequest.Create(LauncherUrl + "?v=" + LauncherSha.Substring(0, 12));
             req.Timeout = 30000; req.ReadWriteTimeout = 60000;
             req.UserAgent = "MELTALOR-Launcher";
-            using (var resp = (HttpWebResponse)await req.GetResponseAsync())
+            using (var resp = await req.GetResponseAsync())
             using (var stream = resp.GetResponseStream())
             using (var output = new FileStream(replacement, FileMode.Create, FileAccess.Write, FileShare.None))
                 await stream.CopyToAsync(output);
-            var actual = Hash(replacement);
             // Both size and hash must match the published values before the running executable is
             // swapped.
-            if (new FileInfo(replacement).Length != LauncherSize || !string.Equals(actual, LauncherSha, StringComparison.OrdinalIgnoreCase))
+            if (new FileInfo(replacement).Length != LauncherSize || !string.Equals(Hash(replacement), LauncherSha, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(replacement);
                 throw new ApiException("download_corrupt");
@@ -546,8 +545,7 @@ namespace Meltalor
             try { File.Move(replacement, exe); }
             catch { File.Move(old, exe); throw; }
             try { File.SetAttributes(old, FileAttributes.Hidden); } catch { }
-            var info = new System.Diagnostics.ProcessStartInfo(exe) { WorkingDirectory = BasePath, UseShellExecute = true };
-            System.Diagnostics.Process.Start(info);
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe) { WorkingDirectory = BasePath, UseShellExecute = true });
             return true;
         }
         private async Task<FileManifest> ReadUpdateList()
@@ -559,7 +557,7 @@ namespace Meltalor
             string raw;
             try
             {
-                using (var resp = (HttpWebResponse)await req.GetResponseAsync())
+                using (var resp = await req.GetResponseAsync())
                 using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) raw = await reader.ReadToEndAsync();
             }
             catch (WebException)
