@@ -180,7 +180,7 @@ namespace Meltalor
             // Walks up from the target's folder to the client root and refuses any existing folder
             // that is a reparse point, so a junction inside the client cannot redirect writes
             // outside it even after the string prefix check passes.
-            while (current != null && current.Length >= root.TrimEnd('\\').Length)
+            while (current != null && current.Length >= root.TrimEnd(Path.DirectorySeparatorChar).Length)
             {
                 if (Directory.Exists(current) && (File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
                     throw new IOException("reparse_path");
